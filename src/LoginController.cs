@@ -110,7 +110,7 @@ namespace GALLANIX.WebServer.Controllers
                 Error err = new Error();
                 try
                 {
-                    authTokenType = (AuthTokenType)authTokenTypeVal;
+                    authTokenType = Enum.IsDefined((AuthTokenType)authTokenTypeVal) ? (AuthTokenType)authTokenTypeVal : throw new InvalidCastException();
                 }
                 catch
                 {
@@ -193,6 +193,12 @@ namespace GALLANIX.WebServer.Controllers
                         response.token = partnerResponseObject.token;
                         partnerResponseObject.token = sessionGuid;
                     }
+                    else
+                    {
+                        err.errorCode = (int)ErrorCodes.logon_failed_code;
+                        err.errLogMessage = "Login using web console session failed.";
+                        partnerResponseObject.errList = response.errList = new System.Collections.Generic.List<Error> { err };
+                    }
                 }                
                 else
                 {
@@ -200,6 +206,7 @@ namespace GALLANIX.WebServer.Controllers
                     partnerResponseObject.errList.Add(err);
                     partnerResponseObject.token = string.Empty;
                     response.token = string.Empty;
+                    response.errList = partnerResponseObject.errList;
                 }
                 response.genericRespObject = XMLEncoder.encode(partnerResponseObject);
 
@@ -222,7 +229,7 @@ namespace GALLANIX.WebServer.Controllers
                         new Error
                         {
                             errorCode = (int)ErrorCodes.program_failed, 
-                            errLogMessage = e.ToString()
+                            errLogMessage = e.Message
                         }
                     }
                 };

@@ -127,14 +127,20 @@ namespace WebServer.Tests
         }
 
         [Fact]
-        public async Task LoginToWebClientUsingWebConsoleRefusesAMissingModeAndInputThatDoesNotParse()
+        public async Task LoginToWebClientUsingWebConsoleRefusesAMissingModeAnotherUserAndInputThatDoesNotParse()
         {
-            var noMode = await LoginToWebClient("", JsonSerializer.Serialize(await Login("admin", "admin-password")));
+            var login = await Login("admin", "admin-password");
+            var noMode = await LoginToWebClient("", JsonSerializer.Serialize(login));
             Assert.Equal("", noMode.token);
             Assert.Contains("Invalid site mode", noMode.genericRespObject);
 
+            login.userName = "operator";
+            var otherUser = await LoginToWebClient("?mode=1", JsonSerializer.Serialize(login));
+            Assert.Equal((int)ErrorCodes.logon_failed_code, Assert.Single(otherUser.errList).errorCode);
+
             var unparsed = await LoginToWebClient("?mode=1", "not json");
             Assert.Contains($"<errorCode>{(int)ErrorCodes.json_deserialize_error}</errorCode>", unparsed.genericRespObject);
+            Assert.DoesNotContain(" at ", Assert.Single((await LoginToWebClient("?mode=x", "")).errList).errLogMessage);
         }
     }
 }

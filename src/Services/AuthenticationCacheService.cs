@@ -23,7 +23,6 @@ namespace GALLANIX.WebServer.Services
         int RemoveAuthentication(int userId, string sessionGuid, List<string> excludedSessionGuids);
     }
 
-    // Every login token, live and ended, in memory; ended entries stay as the audit.
     public class AuthenticationCacheService : IAuthenticationCacheService
     {
         public List<AuthenticationInfo> Entries { get; } = new List<AuthenticationInfo>();

@@ -29,7 +29,6 @@ namespace GALLANIX.WebServer.Handlers.Authentication
             return sessionGuid != null && WebSessionInfo.Cache.RemoveAuthentication(userId, sessionGuid, new List<string>()) > 0;
         }
 
-        // Adds a new random token, beginning with its type's name, to the cache.
         internal static AuthenticationInfo AddToken(AuthTokenType type, string sessionGuid, int userId, string userName, SiteMode? siteMode)
         {
             var info = new AuthenticationInfo

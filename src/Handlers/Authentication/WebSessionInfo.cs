@@ -2,7 +2,6 @@ using GALLANIX.WebServer.Services;
 
 namespace GALLANIX.WebServer.Handlers.Authentication
 {
-    // The session of the current request: its "Authtoken" header looked up in the authentication cache.
     public static class WebSessionInfo
     {
         public static IServiceProvider Services => new HttpContextAccessor().HttpContext.RequestServices;
