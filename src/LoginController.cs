@@ -76,7 +76,7 @@ namespace GALLANIX.WebServer.Controllers
         }
 
         [HttpGet("IsSessionValid")]
-        public IActionResult IsSessionVaid()
+        public IActionResult IsSessionValid()
         {
             return Ok(WebSessionInfo.IsAuthenticated);
         }
