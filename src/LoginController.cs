@@ -103,7 +103,7 @@ namespace GALLANIX.WebServer.Controllers
             var response = new GenericResp();
             try
             {
-                int mode = GetConvertParameter("mode", (int)0, nameof(LoginToWebClientUsingWebConsole));
+                int mode = GetConvertParameter("mode", 0, nameof(LoginToWebClientUsingWebConsole));
                 int authTokenTypeVal = GetConvertParameter("authTokenType", (int)AuthTokenType.V2, nameof(LoginToWebClientUsingWebConsole));
                 string inputFormat = GetConvertParameter("inputFormat", "json", nameof(LoginToWebClientUsingWebConsole));
                 AuthTokenType authTokenType = default;
